@@ -135,8 +135,8 @@ public sealed class GitRuntimeManager
         try
         {
             var version = await ProcessUtil.RunAsync(git, "--version", cancellationToken: cancellationToken);
-            if (version.ExitCode != 0) return new(false, git, "", Redact(version.Error));
-            var versionText = version.Output.Trim();
+            if (version.ExitCode != 0) return new(false, git, "", Redact(version.stderr));
+            var versionText = version.stdout.Trim();
             var parsed = ParseVersion(versionText);
             if (parsed == null) return new(false, git, versionText, $"Could not parse the installed Git version: {versionText}");
             // For "git version 2.29.2.windows.1" the parsed version is 2.29.2, which is below 2.30
@@ -144,7 +144,7 @@ public sealed class GitRuntimeManager
             if (parsed < MinimumGitVersion) return new(false, git, versionText, $"Git {parsed} is unsupported. Install Git {MinimumGitVersion} or later.");
             var execPath = await ProcessUtil.RunAsync(git, "--exec-path", cancellationToken: cancellationToken);
             if (execPath.ExitCode != 0) return new(false, git, versionText, "The installed Git exec path could not be determined.");
-            var execDirectory = execPath.Output.Trim();
+            var execDirectory = execPath.stdout.Trim();
             if (!ContainsHttpBackend(execDirectory))
                 return new(false, git, versionText, $"The installed Git does not include git-http-backend: {execDirectory}");
             var status = new RuntimeStatus(true, git, versionText, message);

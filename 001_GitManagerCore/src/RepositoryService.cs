@@ -224,6 +224,8 @@ public class RepositoryService
         {
             // The BOM is left out because bytes before #! would stop the shebang being recognized.
             await File.WriteAllTextAsync(temp, content, new UTF8Encoding(false), cancellationToken);
+            // Off Windows, Git runs a hook only when its execute bit is set.
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
             // File.Replace needs an existing destination, hence the Move branch for a first-time
             // hook.
             if (File.Exists(target)) File.Replace(temp, target, null, true);

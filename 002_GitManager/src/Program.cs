@@ -19,12 +19,16 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+#if WINDOWS
 using System.Windows;
 using System.Windows.Media;
+#endif
 using GitManager.Core;
+#if WINDOWS
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxImage = System.Windows.MessageBoxImage;
+#endif
 
 namespace GitManager;
 
@@ -76,6 +80,7 @@ public static partial class Program
         // for them.
         var uiMode = args.Length == 1 && args[0].Equals("--ui", StringComparison.OrdinalIgnoreCase);
         var elevatedUiMode = args.Length == 1 && args[0].Equals("--elevated-ui", StringComparison.OrdinalIgnoreCase);
+#if WINDOWS
         if (args.Length == 0 || uiMode || elevatedUiMode)
         {
             // An elevated child waits for the parent's handoff; a first start tries once without
@@ -154,6 +159,7 @@ public static partial class Program
                 ReleaseGuiInstance();
             }
         }
+#endif
 
         // The console is attached before the command runs, because every command reports its
         // results through Console.
@@ -722,6 +728,7 @@ public static partial class Program
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
+#if WINDOWS
     private static int RelaunchElevated()
     {
         try
@@ -773,6 +780,8 @@ public static partial class Program
             return 1;
         }
     }
+
+#endif
 
     private static bool TryAcquireGuiInstance(bool waitForElevationHandoff)
     {
