@@ -278,4 +278,9 @@ public partial class SetupWizardWindow : Window
         if (PfxPanel is not null)
             PfxPanel.IsEnabled = GetCertificateMode() == "pfx";
     }
+
+    /// <summary>
+    /// The Tag of the chosen item: "selfSigned" or "pfx", the values AppSettings expects.
+    /// </summary>
+    private string GetCertificateMode() => (string)((ComboBoxItem)CertificateModeBox.SelectedItem).Tag;
 }
