@@ -48,8 +48,8 @@ public partial class MainWindow : Window
     private UserService Users() => new(Store());
 
     /// <summary>
-    /// Sends one IPC command and returns its reply data as T. SendAsync throws when no service
-    /// answers (the connect times out after three seconds); the request then runs in-process, on a
+    /// Sends one IPC command and returns its reply data as T. When no service answers, the connect
+    /// times out after three seconds and the request runs in-process instead, on a
     /// worker thread because some core calls wait synchronously and would block the UI thread.
     /// Data arrives as a JsonElement over IPC and as the object itself in-process, so it is passed
     /// through JSON either way.
@@ -62,8 +62,10 @@ public partial class MainWindow : Window
             response = await new IpcClient().SendAsync(command, arguments, _dataRoot);
             _serviceAnswered = true;
         }
-        catch
+        catch (TimeoutException)
         {
+            // Only a service that never answered falls back; a reply lost after the request was
+            // sent must not run the change a second time.
             _serviceAnswered = false;
             var request = new IpcRequest { Command = command, DataRoot = _dataRoot, Arguments = JsonSerializer.SerializeToElement(arguments, JsonDefaults.Options) };
             response = await Task.Run(() => IpcServer.DispatchAsync(_dataRoot, request));
