@@ -57,13 +57,18 @@ public sealed class IpcServer
     private async Task AcceptLoopAsync(CancellationToken cancellationToken)
     {
         var handlers = new List<Task>();
-        while (!cancellationToken.IsCancellationRequested)
+        var pipe = CreatePipe();
+        while (true)
         {
-            var pipe = CreatePipe();
             try { await pipe.WaitForConnectionAsync(cancellationToken); }
             catch (OperationCanceledException) { await pipe.DisposeAsync(); break; }
+            // The next instance exists before this one is handed off: off Windows the instances
+            // share one listening socket, closed when the last of them is disposed, which would
+            // reset a client that connected while none was waiting.
+            var next = CreatePipe();
             handlers.RemoveAll(x => x.IsCompleted);
             handlers.Add(HandleAsync(pipe, cancellationToken));
+            pipe = next;
         }
         await Task.WhenAll(handlers);
     }
