@@ -16,9 +16,10 @@ public static class GitRepositoryPath
 
     public static void ValidateRepoName(string repo)
     {
-        if (string.IsNullOrWhiteSpace(repo) || repo.Length > 260 || !repo.EndsWith(".git", StringComparison.Ordinal) || repo.Length == 4 || repo.EndsWith("/.git", StringComparison.Ordinal))
+        if (string.IsNullOrWhiteSpace(repo) || repo.Length > 260 || !repo.EndsWith(".git", StringComparison.Ordinal))
             throw new ArgumentException("Repository name must end in .git and be at most 260 characters.");
-        // A segment may not be empty or start with a dot, which rules out "a//b.git" and "../x.git".
+        // A segment may not be empty or start with a dot, which rules out "a//b.git", "../x.git"
+        // and a bare ".git".
         if (repo.Split('/').Any(x => !Segment.IsMatch(x)))
             throw new ArgumentException("Repository name may only contain slash-separated segments of letters, digits, '.', '-' and '_'.");
     }

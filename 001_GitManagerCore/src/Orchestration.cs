@@ -40,6 +40,12 @@ public static class ServiceActivityGuard
     }
 }
 
+/// <summary>
+/// The outcome of a Git runtime check: the executable and its version text when Ready, otherwise
+/// the reason in Message.
+/// </summary>
+public sealed record RuntimeStatus(bool Ready, string GitExecutable, string Version, string Message);
+
 public sealed class GitRuntimeManager
 {
     private readonly GitManagerPaths _paths;

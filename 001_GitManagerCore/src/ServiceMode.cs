@@ -6,8 +6,6 @@
  */
 namespace GitManager.Core;
 
-public sealed record RuntimeStatus(bool Ready, string GitExecutable, string Version, string Message);
-
 public static class ServiceMode
 {
     public static async Task<int> RunAsync(string? dataRoot, CancellationToken cancellationToken)
