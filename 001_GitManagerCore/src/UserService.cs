@@ -95,13 +95,13 @@ public sealed class UserService
         var user = LoadUsers().Users.FirstOrDefault(x => x.NormalizedUsername == NameNormalizer.Normalize(decoded[..colon]) && x.Enabled);
         if (user is null) return null;
         var secret = decoded[(colon + 1)..];
-        if (PasswordHasher.Verify(secret, user.Password)) return new(user.Id, user.Username);
+        // A secret whose text before the dot names a stored token is judged as that token alone,
+        // so each request costs one PBKDF2 derivation, not one for the password and one more.
         var dot = secret.IndexOf('.');
-        if (dot <= 0) return null;
-        var tokenId = secret[..dot];
-        var token = _store.Load<TokensDocument>("tokens.json").Tokens.FirstOrDefault(x => x.Id == tokenId);
+        var token = dot <= 0 ? null : _store.Load<TokensDocument>("tokens.json").Tokens.FirstOrDefault(x => x.Id == secret[..dot]);
+        if (token is null) return PasswordHasher.Verify(secret, user.Password) ? new(user.Id, user.Username) : null;
         var scope = operation == GitOperation.write ? "git:write" : "git:read";
-        if (token is null || !token.Enabled || token.RevokedAt is not null || token.UserId != user.Id || !token.Scopes.Contains(scope)) return null;
+        if (!token.Enabled || token.RevokedAt is not null || token.UserId != user.Id || !token.Scopes.Contains(scope)) return null;
         return PasswordHasher.Verify(secret[(dot + 1)..], token.Secret) ? new(user.Id, user.Username) : null;
     }
 
