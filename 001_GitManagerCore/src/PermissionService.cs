@@ -12,11 +12,7 @@ public sealed class PermissionService
 
     public AclDocument LoadAcl() => _store.Load<AclDocument>("acl.json");
 
-    public void SaveAcl(AclDocument acl)
-    {
-        foreach (var repository in acl.Repositories) GitRepositoryPath.ValidateRepoName(repository.Repo);
-        _store.Save("acl.json", acl);
-    }
+    public void SaveAcl(AclDocument acl) => _store.Save("acl.json", acl);
 
     public bool HasPermission(string repo, string userId, GitOperation operation, UsersDocument users, GroupsDocument groups)
     {

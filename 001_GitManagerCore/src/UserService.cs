@@ -14,7 +14,6 @@ public sealed record AuthenticatedUser(string UserId, string Username);
 
 public sealed class UserService
 {
-    private static readonly string[] KnownScopes = ["git:read", "git:write"];
     private readonly AtomicJsonStore _store;
     public UserService(AtomicJsonStore store) { _store = store; }
 
@@ -29,9 +28,7 @@ public sealed class UserService
     public GitUser AddOrUpdateUser(string username, string displayName, string? password, bool administrator)
     {
         var name = (username ?? "").Trim();
-        // A colon would split the Basic credentials in the wrong place.
-        if (name.Length == 0 || name.Contains(':') || name.Any(char.IsControl)) throw new InvalidOperationException("Username may not be empty or contain ':' or control characters.");
-        if (password is not null && password.Length == 0) throw new InvalidOperationException("Password may not be empty.");
+        if (name.Length == 0) throw new InvalidOperationException("Username may not be empty.");
         GitUser? result = null;
         _store.Update<UsersDocument>("users.json", users =>
         {
@@ -62,10 +59,8 @@ public sealed class UserService
     public (GitToken Token, string Text) CreateToken(string username, string name, IEnumerable<string> scopes)
     {
         var user = FindUser(LoadUsers(), username);
-        var scopeList = scopes.Select(x => x.Trim()).Where(x => x.Length > 0).Distinct(StringComparer.Ordinal).ToList();
-        if (scopeList.Count == 0 || scopeList.Any(x => !KnownScopes.Contains(x))) throw new InvalidOperationException("Token scopes must be git:read and/or git:write.");
         var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        var token = new GitToken { Id = IdGenerator.New("tok"), UserId = user.Id, Name = string.IsNullOrWhiteSpace(name) ? "token" : name.Trim(), Scopes = scopeList, Secret = PasswordHasher.HashSecret(secret) };
+        var token = new GitToken { Id = IdGenerator.New("tok"), UserId = user.Id, Name = string.IsNullOrWhiteSpace(name) ? "token" : name.Trim(), Scopes = scopes.ToList(), Secret = PasswordHasher.HashSecret(secret) };
         _store.Update<TokensDocument>("tokens.json", tokens => { tokens.Tokens.Add(token); return tokens; });
         return (token, token.Id + "." + secret);
     }

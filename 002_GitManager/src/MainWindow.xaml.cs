@@ -16,7 +16,6 @@ namespace GitManager;
 
 public partial class MainWindow : Window
 {
-    private static readonly string NL = Environment.NewLine;
     private string _dataRoot = "";
     /// <summary>
     /// Whether the last SendAsync reached the service; the overview shows it.
@@ -91,16 +90,14 @@ public partial class MainWindow : Window
 
     private void Info(string message) => MessageBox.Show(this, message, "GitManager", MessageBoxButton.OK, MessageBoxImage.Information);
 
-    // ---- 概览与服务 ----
-
     private async Task RefreshStatusAsync()
     {
         var status = await SendAsync<ServiceStatus>("GetServiceStatus", null)
             ?? throw new InvalidDataException("服务状态无效。");
-        StatusText.Text = (_serviceAnswered ? "服务正在运行。" : "服务未响应，以下为本地读取的配置。") + NL + NL +
-            $"HTTP：{(status.HttpEnabled ? "启用" : "停用")}，端口 {status.HttpPort}{NL}" +
-            $"HTTPS：{(status.HttpsEnabled ? "启用" : "停用")}，端口 {status.HttpsPort}{NL}" +
-            $"Git：{(status.GitReady ? status.GitVersion : "未就绪")}{NL}" +
+        StatusText.Text = (_serviceAnswered ? "服务正在运行。" : "服务未响应，以下为本地读取的配置。") + Environment.NewLine + Environment.NewLine +
+            $"HTTP：{(status.HttpEnabled ? "启用" : "停用")}，端口 {status.HttpPort}{Environment.NewLine}" +
+            $"HTTPS：{(status.HttpsEnabled ? "启用" : "停用")}，端口 {status.HttpsPort}{Environment.NewLine}" +
+            $"Git：{(status.GitReady ? status.GitVersion : "未就绪")}{Environment.NewLine}" +
             $"仓库数量：{status.RepositoryCount}";
         StatusText.Foreground = (System.Windows.Media.Brush)FindResource(_serviceAnswered ? "SuccessBrush" : "DangerBrush");
     }
@@ -132,8 +129,6 @@ public partial class MainWindow : Window
         await RefreshStatusAsync();
     });
 
-    // ---- 仓库 ----
-
     private void RefreshRepos() => RepoList.ItemsSource = new RepositoryService(Paths(), new GitRuntimeManager(Paths())).ListRepositories();
 
     private string SelectedRepo() => RepoList.SelectedItem as string ?? throw new InvalidOperationException("请先选择一个仓库。");
@@ -163,7 +158,7 @@ public partial class MainWindow : Window
         var repo = SelectedRepo();
         var commits = await SendAsync<List<GitCommitRecord>>("GetCommitHistory", new CommitHistoryArguments { Repo = repo }) ?? [];
         TextInfoDialog.Show(this, "提交历史 - " + repo, commits.Count == 0 ? "暂无提交。"
-            : string.Join(NL, commits.Select(x => $"{x.Hash[..Math.Min(10, x.Hash.Length)]}  {x.AuthorDate:yyyy-MM-dd HH:mm}  {x.AuthorName}  {x.Subject}")));
+            : string.Join(Environment.NewLine, commits.Select(x => $"{x.Hash[..Math.Min(10, x.Hash.Length)]}  {x.AuthorDate:yyyy-MM-dd HH:mm}  {x.AuthorName}  {x.Subject}")));
     });
 
     private async void Url_Click(object sender, RoutedEventArgs e) => await Guard(async () =>
@@ -171,7 +166,7 @@ public partial class MainWindow : Window
         var repo = SelectedRepo();
         var settings = new SettingsService(Paths(), Store()).Load();
         var url = $"https://{Environment.MachineName}:{settings.Https.Port}/{repo}";
-        TextInfoDialog.Show(this, "访问地址 - " + repo, $"访问 URL：{NL}{url}{NL}{NL}克隆命令：{NL}git clone {url}", url);
+        TextInfoDialog.Show(this, "访问地址 - " + repo, $"访问 URL：{Environment.NewLine}{url}{Environment.NewLine}{Environment.NewLine}克隆命令：{Environment.NewLine}git clone {url}", url);
     });
 
     private async void Backup_Click(object sender, RoutedEventArgs e) => await Guard(async () =>
@@ -214,8 +209,6 @@ public partial class MainWindow : Window
         await SendAsync<object>("UpdateAcl", new UpdateAclArguments { Acl = acl });
         Info("权限已更新。");
     });
-
-    // ---- 用户 ----
 
     private void RefreshUsers() => UserGrid.ItemsSource = Users().LoadUsers().Users;
 
@@ -287,7 +280,7 @@ public partial class MainWindow : Window
         var tokens = Store().Load<TokensDocument>("tokens.json").Tokens.Where(x => x.UserId == user.Id && x.Enabled && x.RevokedAt is null).ToList();
         if (tokens.Count == 0) { Info($"用户 {user.Username} 没有有效的令牌。"); return; }
         var tokenId = TextPromptDialog.Show(this, "吊销令牌",
-            "要吊销的令牌 ID：" + NL + string.Join(NL, tokens.Select(x => $"{x.Id}  {x.Name}")), tokens[0].Id, "吊销");
+            "要吊销的令牌 ID：" + Environment.NewLine + string.Join(Environment.NewLine, tokens.Select(x => $"{x.Id}  {x.Name}")), tokens[0].Id, "吊销");
         if (string.IsNullOrEmpty(tokenId)) return;
         await SendAsync<object>("RevokeToken", new RevokeTokenArguments { TokenId = tokenId });
         Info("令牌已吊销。");
@@ -312,8 +305,6 @@ public partial class MainWindow : Window
         await SendAsync<object>("UpdateGroups", new UpdateGroupsArguments { Groups = groups });
         Info("组成员已更新。");
     });
-
-    // ---- 日志 ----
 
     private async void QueryLogs_Click(object sender, RoutedEventArgs e) => await Guard(async () =>
     {

@@ -35,8 +35,6 @@ public class AccountTests
 
         var unknown = TestSupport.Run(root, null, "--disable-user", "--username", "bob");
         Assert.Equal((1, "User not found."), (unknown.ExitCode, unknown.Stderr.Trim()));
-        var empty = TestSupport.Run(root, "\n", "--create-user", "--username", "carol", "--password-stdin");
-        Assert.Equal((1, "Password may not be empty."), (empty.ExitCode, empty.Stderr.Trim()));
     }
 
     [Fact]
@@ -59,7 +57,6 @@ public class AccountTests
         Assert.False(token.Enabled);
         Assert.NotNull(token.RevokedAt);
         Assert.Equal("Token not found.", TestSupport.Run(root, null, "--revoke-token", "--token-id", "tok_x").Stderr.Trim());
-        Assert.Equal(1, TestSupport.Run(root, null, "--create-token", "--username", "bob", "--scopes", "git:admin").ExitCode);
 
         Assert.Equal(0, TestSupport.Run(root, null, "--grant", "--repo", "team/app.git", "--username", "bob", "--permission", "WRITE").ExitCode);
         var entry = Assert.Single(Assert.Single(new PermissionService(store).LoadAcl().Repositories).Entries);

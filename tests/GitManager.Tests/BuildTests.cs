@@ -43,7 +43,6 @@ public class BuildTests
         {
             s => s.Http.Port = 70000,
             s => s.Http.MaxConcurrentRequests = 0,
-            s => s.DefaultBranch = "bad..branch",
             s => s.Https.ListenAddress = "not-an-address",
             s => s.Https.CertificateMode = "acme",
             s => { s.DevelopmentMode = false; s.Http.Enabled = true; s.Https.CertificateMode = "pfx"; },
@@ -55,8 +54,9 @@ public class BuildTests
         {
             var settings = new AppSettings();
             change(settings);
-            Assert.ThrowsAny<SystemException>(() => store.Save("appsettings.json", settings));
+            Assert.Throws<InvalidDataException>(() => store.Save("appsettings.json", settings));
         }
+        Assert.Throws<ArgumentException>(() => store.Save("appsettings.json", new AppSettings { DefaultBranch = "bad..branch" }));
         Assert.Throws<ArgumentException>(() => store.Save("../appsettings.json", new AppSettings()));
     }
 

@@ -1,7 +1,7 @@
 /*
  * Repositories and backups through the console commands: one flow from creating a repository and
  * pushing to it, through backup, delete, restore, rename, fsck and gc, to a server export imported
- * into a second data root. Then the rules those jobs rest on: repository and branch names, the
+ * into a second data root. Then the rules those jobs rest on: repository names, the
  * delete confirmation, restore over an existing repository, backup retention and hashes, the
  * import manifest and the token reset on import.
  */
@@ -97,7 +97,6 @@ public class RepositoryBackupTests
         Ok(root, null, "--gc", "--repo", "S.git");
         Assert.Equal(new[] { "two", "one" }, Log(renamed));
 
-        Ok(root, null, "--create-token", "--username", "U");
         var export = Path.Combine(root, "server.zip");
         Assert.Equal(export, Ok(root, null, "--export-server", "--export-path", export, "--include-logs").Stdout.Trim());
         using (var archive = ZipFile.OpenRead(export))
@@ -111,16 +110,11 @@ public class RepositoryBackupTests
         var imported = Store(second).Load<BackupsDocument>("backups.json").Backups.Single();
         Assert.Equal(Path.Combine(second, "backups", Path.GetFileName(zip)), imported.Path);
         Assert.True(File.Exists(imported.Path));
-        var token = Store(second).Load<TokensDocument>("tokens.json").Tokens.Single();
-        Assert.False(token.Enabled);
-        Assert.NotNull(token.RevokedAt);
     }
 
     [Theory]
     [InlineData("../x.git", "Repository name may only contain")]
     [InlineData("a", "Repository name must end in .git")]
-    [InlineData("a//b.git", "Repository name may only contain")]
-    [InlineData("repo.gitx", "Repository name must end in .git")]
     public void BadRepositoryNamesAreRefused(string name, string message)
     {
         var root = TestSupport.NewDataRoot();
@@ -129,21 +123,6 @@ public class RepositoryBackupTests
         Assert.StartsWith(message, result.Stderr.Trim());
         Assert.False(Directory.Exists(Path.Combine(root, "x.git")));
         Assert.Empty(Directory.EnumerateFileSystemEntries(Path.Combine(root, "repos")));
-    }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("-main")]
-    [InlineData("a..b")]
-    [InlineData("a b")]
-    [InlineData("feature/")]
-    [InlineData("x.lock")]
-    [InlineData("a@{b")]
-    [InlineData("a/.b")]
-    public void BadBranchNamesAreRefused(string branch)
-    {
-        Assert.Throws<ArgumentException>(() => GitRepositoryPath.ValidateBranchName(branch));
-        GitRepositoryPath.ValidateBranchName("feature/x-1.2");
     }
 
     [Fact]

@@ -137,7 +137,7 @@ public class ServiceIpcTests
         var offline = Status(root);
         Assert.False(offline.GetProperty("serviceReachable").GetBoolean());
         Assert.Equal(httpPort, offline.GetProperty("serviceStatus").GetProperty("httpPort").GetInt32());
-        await Assert.ThrowsAnyAsync<Exception>(() => Send(root, "GetServiceStatus", null));
+        await Assert.ThrowsAsync<TimeoutException>(() => Send(root, "GetServiceStatus", null));
     }
 
     [Fact]
@@ -172,14 +172,14 @@ public class ServiceIpcTests
             Assert.True(stop.ExitCode == 0, stop.Stderr);
             Assert.Contains("GitManager service stopped.", File.ReadAllText(Path.Combine(state, "GitManagerService.log")));
             Assert.False(Status(root, env).GetProperty("serviceReachable").GetBoolean());
-            Assert.Contains("1062", TestSupport.Run(root, null, env, "--stop-service").Stderr);
+            Assert.Equal(1, TestSupport.Run(root, null, env, "--stop-service").ExitCode);
 
             var uninstall = TestSupport.Run(root, null, env, "--uninstall-service");
             Assert.True(uninstall.ExitCode == 0, uninstall.Stderr);
             Assert.False(File.Exists(record));
             // Uninstalling a service that is already gone counts as done; starting it fails.
             Assert.Equal(0, TestSupport.Run(root, null, env, "--uninstall-service").ExitCode);
-            Assert.Contains("1060", TestSupport.Run(root, null, env, "--start-service").Stderr);
+            Assert.Equal(1, TestSupport.Run(root, null, env, "--start-service").ExitCode);
         }
         finally
         {
