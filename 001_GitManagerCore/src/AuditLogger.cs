@@ -70,7 +70,9 @@ public sealed class AuditLogger
         // returns as soon as limit matches are collected.
         foreach (var file in Directory.EnumerateFiles(_logRoot, "audit-*.jsonl").OrderByDescending(x => x, StringComparer.OrdinalIgnoreCase))
         {
-            foreach (var raw in File.ReadLines(file, Encoding.UTF8).Reverse())
+            // ReadWrite sharing lets the query open a file that a writer holds open for append.
+            using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
+            foreach (var raw in reader.ReadToEnd().Split(["\r\n", "\n"], StringSplitOptions.RemoveEmptyEntries).Reverse())
             {
                 try
                 {
@@ -93,5 +95,9 @@ public sealed class AuditLogger
         return results;
     }
 
-    private static string Redact(string value) => value.Replace("password", "redacted", StringComparison.OrdinalIgnoreCase).Replace("authorization", "redacted", StringComparison.OrdinalIgnoreCase).Replace("token", "redacted", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    /// A keyword is redacted together with the value that follows it after ':' or '=', and after
+    /// a Basic or Bearer scheme, so "password=x" or "Authorization: Basic x" keeps no secret.
+    /// </summary>
+    private static string Redact(string value) => System.Text.RegularExpressions.Regex.Replace(value, @"(password|authorization|token)(""?\s*[:=]\s*(basic\s+|bearer\s+)?[^\s,;]+)?", "redacted", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 }

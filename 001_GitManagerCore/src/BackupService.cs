@@ -54,8 +54,7 @@ public sealed class BackupService
         if (string.IsNullOrWhiteSpace(type) || type.Length > 32 || !System.Text.RegularExpressions.Regex.IsMatch(type, "^[A-Za-z0-9_-]+$", System.Text.RegularExpressions.RegexOptions.CultureInvariant)) throw new ArgumentException("Backup type may only contain letters, numbers, underscore, and dash.", nameof(type));
         // Example: repo "team/app" backed up at 14:05:09 UTC gives
         // "team_app_<yyyy-MM-dd>_140509_manual.zip". Slashes become underscores so nested
-        // repositories land flat in the backup root, and "team_app_" is the prefix ApplyRetention
-        // matches.
+        // repositories land flat in the backup root.
         var fileName = $"{repo.Replace('/', '_')}_{DateTime.UtcNow:yyyy-MM-dd_HHmmss}_{type}.zip";
         var target = Path.Combine(_paths.BackupRoot, fileName);
         // The temp file sits beside the target so the final File.Move is a rename, and a
@@ -204,15 +203,16 @@ public sealed class BackupService
             throw new InvalidDataException("Backup is not a valid bare Git repository.");
     }
     /// <summary>
-    /// Keeps the newest archives by creation time and deletes the rest. Max(1, …) means a setting
-    /// of 0 or below still keeps one; with a setting of 3 and five archives, the two oldest go.
+    /// Keeps the repository's newest recorded archives by creation time and deletes the rest. The
+    /// records name the repository, because a flat file name such as "team_app.git_…" may belong
+    /// to "team/app.git" or "team_app.git". Max(1, …) means a setting of 0 or below still keeps
+    /// one; with a setting of 3 and five archives, the two oldest go.
     /// Per-file errors are swallowed so one locked file neither stops the loop nor fails the
     /// backup.
     /// </summary>
     private void ApplyRetention(string repo)
     {
-        var prefix = repo.Replace('/', '_') + "_";
-        foreach (var file in Directory.EnumerateFiles(_paths.BackupRoot, prefix + "*.zip").OrderByDescending(File.GetCreationTimeUtc).Skip(Math.Max(1, _settings.Backup.RetentionPerRepository)).ToList())
+        foreach (var file in ListBackups(repo).Select(x => x.Path).Where(File.Exists).OrderByDescending(File.GetCreationTimeUtc).Skip(Math.Max(1, _settings.Backup.RetentionPerRepository)).ToList())
         {
             try { File.Delete(file); RemoveBackupRecord(file); } catch { }
         }
@@ -416,11 +416,10 @@ public sealed class BackupService
     private void RegisterBackup(string repo, string path, string type)
     {
         var fileInfo = new FileInfo(path);
-        var store = new AtomicJsonStore(_paths);
-        var backups = store.Load<BackupsDocument>("backups.json");
-        backups.Backups.RemoveAll(x => x.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
-        backups.Backups.Add(new BackupRecord { Repo = repo, Path = path, Sha256 = ComputeSha256(path), SizeBytes = fileInfo.Length, Type = type, Status = "completed" });
-        store.Save("backups.json", backups);
+        var record = new BackupRecord { Repo = repo, Path = path, Sha256 = ComputeSha256(path), SizeBytes = fileInfo.Length, Type = type, Status = "completed" };
+        // Update holds the store's lock from load to save, so concurrent backups keep each other's
+        // records.
+        new AtomicJsonStore(_paths).Update<BackupsDocument>("backups.json", backups => { backups.Backups.RemoveAll(x => x.Path.Equals(path, StringComparison.OrdinalIgnoreCase)); backups.Backups.Add(record); return backups; });
     }
 
     /// <summary>
@@ -453,14 +452,12 @@ public sealed class BackupService
     }
 
     /// <summary>
-    /// Saves only when at least one record was removed, so nothing is written when none matched.
+    /// Removes every record with this path under the store's lock, so a record that a concurrent
+    /// backup registers in between is kept.
     /// </summary>
     private void RemoveBackupRecord(string path)
     {
-        var store = new AtomicJsonStore(_paths);
-        var backups = store.Load<BackupsDocument>("backups.json");
-        if (backups.Backups.RemoveAll(x => x.Path.Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)) > 0)
-            store.Save("backups.json", backups);
+        new AtomicJsonStore(_paths).Update<BackupsDocument>("backups.json", backups => { backups.Backups.RemoveAll(x => x.Path.Equals(Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)); return backups; });
     }
 
     /// <summary>

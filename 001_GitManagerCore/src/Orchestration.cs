@@ -56,8 +56,8 @@ public sealed class GitRuntimeManager
     private readonly SemaphoreSlim _ensureLock = new(1, 1);
     private static readonly Version MinimumGitVersion = new(2, 30);
     /// <summary>
-    /// Last ready status. It is written by ValidateGitAsync on every successful validation,
-    /// including calls from DetectInstalledRuntimeAsync.
+    /// Last ready status. Only EnsureRuntimeAsync writes it, under the lock, so a search by
+    /// DetectInstalledRuntimeAsync never replaces the configured Git.
     /// </summary>
     private RuntimeStatus? _cachedStatus;
     public GitRuntimeManager(GitManagerPaths paths) { _paths = paths; }
@@ -87,7 +87,9 @@ public sealed class GitRuntimeManager
                     var source = !string.IsNullOrWhiteSpace(settings.GitExecutablePath) ? "gitExecutablePath in appsettings.json" : "GITMANAGER_GIT_PATH";
                     return new(false, "", "", $"The Git executable configured by {source} was not found: {configuredPath}");
                 }
-                return await ValidateGitAsync(resolved, "configured Git installation", cancellationToken);
+                var configured = await ValidateGitAsync(resolved, "configured Git installation", cancellationToken);
+                if (configured.Ready) _cachedStatus = configured;
+                return configured;
             }
             RuntimeStatus? lastInvalid = null;
             // The first candidate that passes validation wins. If none pass, the reason from the
@@ -116,8 +118,8 @@ public sealed class GitRuntimeManager
     }
 
     /// <summary>
-    /// Searches only discovered installs and ignores the configured path. It does not read or take
-    /// the lock, but a successful validation still replaces the shared cache.
+    /// Searches only discovered installs and ignores the configured path. It neither takes the lock
+    /// nor touches the shared cache.
     /// </summary>
     public async Task<RuntimeStatus> DetectInstalledRuntimeAsync(CancellationToken cancellationToken = default)
     {
@@ -153,9 +155,7 @@ public sealed class GitRuntimeManager
             var execDirectory = execPath.stdout.Trim();
             if (!ContainsHttpBackend(execDirectory))
                 return new(false, git, versionText, $"The installed Git does not include git-http-backend: {execDirectory}");
-            var status = new RuntimeStatus(true, git, versionText, message);
-            _cachedStatus = status;
-            return status;
+            return new RuntimeStatus(true, git, versionText, message);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) { return new(false, git, "", Redact(ex.Message)); }
@@ -283,10 +283,10 @@ public sealed class GitRuntimeManager
     }
 
     /// <summary>
-    /// Replaces each case-insensitive occurrence of the two words with "redacted" and trims the
-    /// result.
+    /// Replaces each case-insensitive occurrence of the two words, with any value that follows
+    /// after ':' or '=', with "redacted" and trims the result.
     /// </summary>
-    private static string Redact(string message) => message.Replace("Authorization", "redacted", StringComparison.OrdinalIgnoreCase).Replace("password", "redacted", StringComparison.OrdinalIgnoreCase).Trim();
+    private static string Redact(string message) => System.Text.RegularExpressions.Regex.Replace(message, @"(authorization|password)(""?\s*[:=]\s*(basic\s+|bearer\s+)?[^\s,;]+)?", "redacted", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant).Trim();
 }
 
 public sealed class HookRunner

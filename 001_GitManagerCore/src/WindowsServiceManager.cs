@@ -38,13 +38,15 @@ public static class WindowsServiceManager
         var arguments = $"\"{fullExePath}\" --service";
         if (!string.IsNullOrWhiteSpace(dataRoot))
         {
-            arguments += $" --data-root \"{Path.GetFullPath(dataRoot)}\"";
+            // A trailing backslash is doubled so it does not escape the closing quote; the
+            // service still reads D:\data\ as D:\data\.
+            arguments += $" --data-root \"{Regex.Replace(Path.GetFullPath(dataRoot), @"\\+$", "$0$0")}\"";
         }
 
-        // Quotes are backslash-escaped so the whole command can nest inside the quoted binPath
-        // argument. For example, C:\gm\gm.exe with data root D:\data becomes \"C:\gm\gm.exe\"
-        // --service --data-root \"D:\data\".
-        return arguments.Replace("\"", "\\\"");
+        // Quotes are backslash-escaped, and the backslashes before them doubled, so the whole
+        // command can nest inside the quoted binPath argument. For example, C:\gm\gm.exe with data
+        // root D:\data becomes \"C:\gm\gm.exe\" --service --data-root \"D:\data\".
+        return Regex.Replace(arguments, @"(\\*)""", "$1$1\\\"");
     }
 
     public static async Task UninstallAsync(CancellationToken cancellationToken = default)

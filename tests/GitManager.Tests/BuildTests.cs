@@ -12,7 +12,7 @@ namespace GitManager.Tests;
 public class BuildTests
 {
     [Fact]
-    public void GitCheckAndSelfTestReportReadyRuntime()
+    public async Task GitCheckAndSelfTestReportReadyRuntime()
     {
         var root = TestSupport.NewDataRoot();
         var check = TestSupport.Run(root, null, "--git-check");
@@ -22,6 +22,16 @@ public class BuildTests
         Assert.True(File.Exists(status.GitExecutable));
         Assert.StartsWith("git version", status.Version);
         Assert.Equal(0, TestSupport.Run(root, null, "--self-test").ExitCode);
+
+        // A configured Git stays in use after the setup wizard's search finds the installed one.
+        var link = Path.Combine(root, "configured-git");
+        File.CreateSymbolicLink(link, status.GitExecutable);
+        var store = new AtomicJsonStore(new GitManagerPaths(root));
+        store.Save("appsettings.json", new AppSettings { GitExecutablePath = link });
+        var manager = new GitRuntimeManager(new GitManagerPaths(root));
+        Assert.Equal(link, await manager.GetGitExecutableAsync());
+        Assert.Equal(status.GitExecutable, (await manager.DetectInstalledRuntimeAsync()).GitExecutable);
+        Assert.Equal(link, await manager.GetGitExecutableAsync());
     }
 
     [Fact]
@@ -31,6 +41,13 @@ public class BuildTests
         Assert.Equal(64, TestSupport.Run(root, null, "--no-such-command").ExitCode);
         var entry = Assert.Single(new AuditLogger(Path.Combine(root, "logs")).Query());
         Assert.Equal(("Management", "unknown", "error"), (entry.Source, entry.Event, entry.Result));
+
+        // Redaction removes the secret that follows a keyword, not just the keyword.
+        var logger = new AuditLogger(Path.Combine(root, "logs"));
+        logger.Write("Management", "x", "error", exception: new InvalidOperationException("clone failed: password=hunter2 Authorization: Basic dTpw"));
+        var detail = logger.Query(limit: 1).Single().Exception!;
+        Assert.DoesNotContain("hunter2", detail);
+        Assert.DoesNotContain("dTpw", detail);
     }
 
     [Fact]

@@ -134,13 +134,16 @@ public class RepositoryBackupTests
         Assert.Equal((1, "Repository deletion requires an exact confirmation value."), (wrong.ExitCode, wrong.Stderr.Trim()));
         Assert.True(Directory.Exists(repo));
 
-        // With a retention of one, the second backup prunes the first, file and record.
+        // With a retention of one, the second backup prunes the first, file and record, and
+        // leaves the archive of R.git_old.git, whose file name starts with "R.git_" too.
         SetRetention(root, 1);
+        Ok(root, null, "--create-repo", "--repo", "R.git_old.git");
+        var other = Ok(root, null, "--backup-repo", "--repo", "R.git_old.git").Stdout.Trim();
         Ok(root, null, "--backup-repo", "--repo", "R.git");
         Thread.Sleep(1100);
         var zip = Ok(root, null, "--backup-repo", "--repo", "R.git").Stdout.Trim();
-        Assert.Equal(zip, Assert.Single(Directory.GetFiles(Path.Combine(root, "backups"))));
-        Assert.Equal(zip, Store(root).Load<BackupsDocument>("backups.json").Backups.Single().Path);
+        Assert.Equal(new[] { other, zip }.Order(), Directory.GetFiles(Path.Combine(root, "backups")).Order());
+        Assert.Equal(new[] { other, zip }.Order(), Store(root).Load<BackupsDocument>("backups.json").Backups.Select(x => x.Path).Order());
 
         var exists = TestSupport.Run(root, null, "--restore-backup", "--backup-path", zip, "--repo", "R.git");
         Assert.Equal((1, "Target repository already exists. Use overwrite to replace it."), (exists.ExitCode, exists.Stderr.Trim()));

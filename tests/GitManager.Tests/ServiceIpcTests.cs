@@ -143,7 +143,9 @@ public class ServiceIpcTests
     [Fact]
     public void ServiceInstallsStartsStopsAndUninstallsThroughScExe()
     {
-        var root = TestSupport.NewDataRoot();
+        // The data root ends in a backslash, as D:\data\ may on Windows; the binPath must still
+        // hand it to the service whole.
+        var root = TestSupport.NewDataRoot() + "\\";
         var state = TestSupport.NewDataRoot();
         var env = StubEnvironment(state);
         int httpPort = TestSupport.FreePort(), httpsPort = TestSupport.FreePort();
@@ -154,7 +156,7 @@ public class ServiceIpcTests
             var install = TestSupport.Run(root, null, env, "--install-service");
             Assert.True(install.ExitCode == 0, install.Stderr);
             var recorded = File.ReadAllText(record);
-            Assert.Contains($"binPath=\"{TestSupport.ProgramPath}\" --service --data-root \"{root}\"", recorded);
+            Assert.Contains($"binPath=\"{TestSupport.ProgramPath}\" --service --data-root \"{root}\\\"", recorded);
             Assert.Contains("failure=reset= 86400", recorded);
 
             var start = TestSupport.Run(root, null, env, "--start-service");
