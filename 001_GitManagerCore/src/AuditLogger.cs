@@ -98,6 +98,7 @@ public sealed class AuditLogger
     /// <summary>
     /// A keyword is redacted together with the value that follows it after ':' or '=', and after
     /// a Basic or Bearer scheme, so "password=x" or "Authorization: Basic x" keeps no secret.
+    /// GitRuntimeManager passes its own keywords.
     /// </summary>
-    private static string Redact(string value) => System.Text.RegularExpressions.Regex.Replace(value, @"(password|authorization|token)(""?\s*[:=]\s*(basic\s+|bearer\s+)?[^\s,;]+)?", "redacted", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+    internal static string Redact(string value, string keywords = "password|authorization|token") => System.Text.RegularExpressions.Regex.Replace(value, "(" + keywords + @")(""?\s*[:=]\s*(basic\s+|bearer\s+)?[^\s,;]+)?", "redacted", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 }

@@ -286,7 +286,7 @@ public sealed class GitRuntimeManager
     /// Replaces each case-insensitive occurrence of the two words, with any value that follows
     /// after ':' or '=', with "redacted" and trims the result.
     /// </summary>
-    private static string Redact(string message) => System.Text.RegularExpressions.Regex.Replace(message, @"(authorization|password)(""?\s*[:=]\s*(basic\s+|bearer\s+)?[^\s,;]+)?", "redacted", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant).Trim();
+    private static string Redact(string message) => AuditLogger.Redact(message, "authorization|password").Trim();
 }
 
 public sealed class HookRunner
