@@ -41,13 +41,13 @@ public sealed class AtomicJsonStore
             }
             var json = File.ReadAllText(path, Encoding.UTF8);
             var migrated = SchemaMigrator.Migrate(fileName, json);
-            var value2 = JsonSerializer.Deserialize<T>(migrated, JsonDefaults.Options) ?? new T();
-            SchemaValidator.Validate(value2);
+            var parsed = JsonSerializer.Deserialize<T>(migrated, JsonDefaults.Options) ?? new T();
+            SchemaValidator.Validate(parsed);
             // Ordinal comparison is the migration signal, because the migrator returns its input
             // unchanged when schemaVersion is already 1. Example: a file holding only {"port":80}
             // gets schemaVersion 1, its text differs, and the typed value is saved back.
-            if (!string.Equals(json, migrated, StringComparison.Ordinal)) SaveCore(fileName, value2);
-            return value2;
+            if (!string.Equals(json, migrated, StringComparison.Ordinal)) SaveCore(fileName, parsed);
+            return parsed;
         });
     }
 
@@ -86,21 +86,21 @@ public sealed class AtomicJsonStore
         {
             var path = Path.Combine(_paths.ConfigRoot, fileName);
             T current;
-                if (!File.Exists(path))
-                {
+            if (!File.Exists(path))
+            {
                 current = new T();
-                }
-                else
-                {
-                    var json = File.ReadAllText(path, Encoding.UTF8);
-                    current = JsonSerializer.Deserialize<T>(SchemaMigrator.Migrate(fileName, json), JsonDefaults.Options) ?? new T();
-                    SchemaValidator.Validate(current);
-                }
+            }
+            else
+            {
+                var json = File.ReadAllText(path, Encoding.UTF8);
+                current = JsonSerializer.Deserialize<T>(SchemaMigrator.Migrate(fileName, json), JsonDefaults.Options) ?? new T();
+                SchemaValidator.Validate(current);
+            }
             // A null result throws before saving and leaves the file as it was.
             var result = updater(current) ?? throw new InvalidDataException("Configuration updater returned null.");
-                SchemaValidator.Validate(result);
-                SaveCore(fileName, result);
-                return result;
+            SchemaValidator.Validate(result);
+            SaveCore(fileName, result);
+            return result;
         });
     }
 
@@ -336,17 +336,17 @@ internal static class SchemaMigrator
 internal static class WindowsDataAcl
 {
     /// <summary>
-    /// The config folder gets the ntfs set, which has Delete but lacks ExecuteFile and
+    /// The config folder gets the delete set, which has Delete but lacks ExecuteFile and
     /// DeleteSubdirectoriesAndFiles. Every other folder gets the execute set plus
     /// DeleteSubdirectoriesAndFiles.
     /// </summary>
     public static void Apply(GitManagerPaths paths)
     {
         const FileSystemRights write = FileSystemRights.CreateFiles | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes;
-        const FileSystemRights ntfs = write | FileSystemRights.Delete | FileSystemRights.ReadPermissions;
+        const FileSystemRights delete = write | FileSystemRights.Delete | FileSystemRights.ReadPermissions;
         const FileSystemRights execute = write | FileSystemRights.ReadPermissions | FileSystemRights.ExecuteFile;
         ApplyDirectory(paths.DataRoot, FileSystemRights.ListDirectory | execute | FileSystemRights.DeleteSubdirectoriesAndFiles);
-        ApplyDirectory(paths.ConfigRoot, FileSystemRights.ListDirectory | ntfs);
+        ApplyDirectory(paths.ConfigRoot, FileSystemRights.ListDirectory | delete);
         ApplyDirectory(paths.RepositoryRoot, FileSystemRights.ListDirectory | execute | FileSystemRights.DeleteSubdirectoriesAndFiles);
         ApplyDirectory(paths.BackupRoot, FileSystemRights.ListDirectory | execute | FileSystemRights.DeleteSubdirectoriesAndFiles);
         ApplyDirectory(paths.LogRoot, FileSystemRights.ListDirectory | execute | FileSystemRights.DeleteSubdirectoriesAndFiles);

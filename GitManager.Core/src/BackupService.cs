@@ -182,7 +182,7 @@ public sealed class BackupService
                 catch { rollbackSucceeded = false; }
             }
             if (!rollbackSucceeded)
-                throw new InvalidOperationException($"Backup restore failed and rollback could not be completed. Preserve the .previous directory for manual recovery.");
+                throw new InvalidOperationException("Backup restore failed and rollback could not be completed. Preserve the .previous directory for manual recovery.");
             throw;
         }
         finally

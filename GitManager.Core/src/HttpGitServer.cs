@@ -151,7 +151,7 @@ public sealed class HttpGitServer
             // waiting, the cancellation handler runs with acquired still false.
             if (!await _requestSlots.WaitAsync(TimeSpan.FromSeconds(5), context.RequestAborted))
             {
-                await WriteTextAsync(context, 503, "GitManager is busy.");
+                await WriteTextAsync(context, StatusCodes.Status503ServiceUnavailable, "GitManager is busy.");
                 _logger.Write("HTTP", "GitRequestRejected", "denied", "concurrency-limit", requestId);
                 return;
             }
@@ -206,7 +206,7 @@ public sealed class HttpGitServer
             // streaming, the audit entry alone records the outcome. The code is 499 when the
             // client aborted, and otherwise 408 for the request timeout.
             if (!context.Response.HasStarted)
-                await WriteTextAsync(context, context.RequestAborted.IsCancellationRequested ? 499 : StatusCodes.Status408RequestTimeout, "Git request was cancelled or timed out.");
+                await WriteTextAsync(context, context.RequestAborted.IsCancellationRequested ? StatusCodes.Status499ClientClosedRequest : StatusCodes.Status408RequestTimeout, "Git request was cancelled or timed out.");
             _logger.Write("HTTP", "GitRequestCancelled", context.RequestAborted.IsCancellationRequested ? "cancelled" : "timeout", null, requestId, user?.Username, route?.Repo, route?.Operation.ToString());
         }
         catch (Exception ex)

@@ -7,7 +7,7 @@ using System.Windows;
 namespace GitManager;
 
 /// <summary>
-/// Interação lógica para App.xaml
+/// Interaction logic for App.xaml
 /// </summary>
 public partial class App : Application
 {

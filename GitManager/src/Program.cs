@@ -557,17 +557,17 @@ public static partial class Program
         var acl = permissions.LoadAcl();
         // Repository entries are matched ignoring case, and a new RepositoryAcl is added when the
         // repository has none.
-        var entryList = acl.Repositories.FirstOrDefault(x => x.Repo.Equals(repo, StringComparison.OrdinalIgnoreCase));
-        if (entryList is null)
+        var repositoryAcl = acl.Repositories.FirstOrDefault(x => x.Repo.Equals(repo, StringComparison.OrdinalIgnoreCase));
+        if (repositoryAcl is null)
         {
-            entryList = new RepositoryAcl { Repo = repo };
-            acl.Repositories.Add(entryList);
+            repositoryAcl = new RepositoryAcl { Repo = repo };
+            acl.Repositories.Add(repositoryAcl);
         }
         // The user's existing entries are removed before one is added, so each repository keeps at
         // most one user entry per user. Granting "none" still stores an explicit entry with that
         // level.
-        entryList.Entries.RemoveAll(x => x.SubjectType == "user" && x.SubjectId == user.Id);
-        entryList.Entries.Add(new AclEntry { SubjectType = "user", SubjectId = user.Id, Permission = level });
+        repositoryAcl.Entries.RemoveAll(x => x.SubjectType == "user" && x.SubjectId == user.Id);
+        repositoryAcl.Entries.Add(new AclEntry { SubjectType = "user", SubjectId = user.Id, Permission = level });
         // The whole ACL is loaded, changed in memory and saved back as one object.
         permissions.SaveAcl(acl);
     }
